@@ -283,6 +283,11 @@ namespace Microsoft.Crm.Sdk.Samples
             //Create Access Key
             string key = "ENCRYPTION_KEY_PLACEHOLDER";
 
+            // Convert the ciphertext string into a byte array
+            // Invalid Base64 throws FormatException here, before any stream exists whose closing
+            // could hide it.
+            byte[] cipherBytes = Convert.FromBase64String(cipherText);
+
             // Instantiate a new Aes object to perform string symmetric encryption
             Aes encryptor = Aes.Create();
             encryptor.Mode = CipherMode.CBC;
@@ -305,14 +310,10 @@ namespace Microsoft.Crm.Sdk.Samples
             // Will contain decrypted plaintext
             string plainText = String.Empty;
 
-            // Invalid Base64 throws FormatException. A wrong key or altered data makes
-            // FlushFinalBlock throw. In every case the streams are closed in the finally block and
-            // the exception propagates to the caller.
+            // A wrong key or altered data makes FlushFinalBlock throw. The streams are closed in
+            // the finally block and the exception propagates to the caller.
             try
             {
-                // Convert the ciphertext string into a byte array
-                byte[] cipherBytes = Convert.FromBase64String(cipherText);
-
                 // Decrypt the input ciphertext string
                 cryptoStream.Write(cipherBytes, 0, cipherBytes.Length);
 
