@@ -60,6 +60,20 @@ namespace Example
             target["statuscode"] = new OptionSetValue(4);
             new PluginHost(organization, userId, target).Run(new StockPluginUpdate());
             Console.WriteLine("Stock after cancellation: " + organization.Retrieve("product", productId, new ColumnSet("new_stock"))["new_stock"]);
+
+            string address = "https://localhost:8443/DCRMFreePluginLicense.svc";
+            System.ServiceModel.ServiceHost licenseServer = LicenseService.Open(address);
+            Entity request = new Entity("new_briritiafreeuserdata");
+            request["new_firstname"] = "Ada";
+            request["new_lastname"] = "Lovelace";
+            request["new_email"] = "ada@example.com";
+            request["new_domain"] = "contoso.example";
+            request["new_section"] = "dynamiccrm-stock-assistant";
+            request["new_action"] = "register";
+            Guid requestId = organization.Create(request);
+            RemoteExecutionContext context = new PluginHost(organization, userId, new EntityReference("new_briritiafreeuserdata", requestId)).Run(new ActivateFreePlugin(address, null));
+            Console.WriteLine("ActivateFreePlugin UserResponse: " + context.OutputParameters["UserResponse"]);
+            licenseServer.Close();
         }
     }
 }

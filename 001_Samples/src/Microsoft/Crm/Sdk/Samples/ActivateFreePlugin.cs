@@ -10,6 +10,22 @@ namespace Microsoft.Crm.Sdk.Samples
 {
     public class ActivateFreePlugin : IPlugin
     {
+        private string licenseServiceAddress = "https://license.example/DCRMFreePluginLicense.svc";
+
+        public ActivateFreePlugin()
+        {
+        }
+
+        // The CRM platform hands a step's unsecure configuration to this constructor: when it is
+        // not empty, it is the licensing service's address.
+        public ActivateFreePlugin(string unsecureConfig, string secureConfig)
+        {
+            if (!string.IsNullOrEmpty(unsecureConfig))
+            {
+                licenseServiceAddress = unsecureConfig;
+            }
+        }
+
         public void Execute(IServiceProvider serviceProvider)
         {
             string section = "";
@@ -86,7 +102,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                 action = collection[0].Attributes["new_action"].ToString();
                             }
 
-                            EndpointAddress ad = new EndpointAddress("https://license.example/DCRMFreePluginLicense.svc");
+                            EndpointAddress ad = new EndpointAddress(licenseServiceAddress);
                             System.ServiceModel.Channels.HttpsTransportBindingElement be = new System.ServiceModel.Channels.HttpsTransportBindingElement();
                             // Persistent HTTP connections are turned off, so each call opens its
                             // own connection.
