@@ -1,6 +1,5 @@
 // A stand-in for the licensing server, which can't be reached here. It always refuses: no licence
 // is ever granted through it.
-using System;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading.Tasks;
