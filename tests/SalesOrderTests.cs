@@ -43,14 +43,16 @@ namespace Tests
             organization.Create(line);
         }
 
-        private void Run(IPlugin plugin, int statuscode)
+        // A null statuscode is a save that changes other fields and leaves the status as it is.
+        private void Run(IPlugin plugin, int? statuscode)
         {
-            Entity order = new Entity("salesorder", orderId);
-            order["statuscode"] = new OptionSetValue(statuscode);
-            organization.Update(order);
             Entity target = new Entity("salesorder", orderId);
             target["salesorderid"] = orderId;
-            target["statuscode"] = new OptionSetValue(statuscode);
+            if (statuscode.HasValue)
+            {
+                target["statuscode"] = new OptionSetValue(statuscode.Value);
+            }
+            organization.Update(target);
             new PluginHost(organization, userId, target).Run(plugin);
         }
 
@@ -77,14 +79,15 @@ namespace Tests
         [InlineData("3", null)]
         [InlineData("11", "There is not sufficient stock to fulfill order.")]
         [InlineData("0.05", "Please enter appropriate quantity in order.")]
-        public void ValidateSalesOrderChecksQuantityAndStockBehindTheLicence(string quantity, string error)
+        [InlineData("11", null, null)]
+        public void ValidateSalesOrderChecksQuantityAndStockBehindTheLicence(string quantity, string error, int? statuscode = 100001)
         {
             Entity licence = new Entity("new_briritiafreedata");
             licence["new_product"] = "dynamiccrm-stock-assistant";
             licence["new_isactive"] = true;
             organization.Create(licence);
             AddLine(decimal.Parse(quantity, System.Globalization.CultureInfo.InvariantCulture));
-            Exception e = Record.Exception(() => Run(new ValidateSalesOrder(), 100001));
+            Exception e = Record.Exception(() => Run(new ValidateSalesOrder(), statuscode));
             Assert.Equal(error == null ? null : "Stock Assitant Plugin: " + error, e?.Message);
         }
 
@@ -93,6 +96,7 @@ namespace Tests
         {
             AddLine(3m);
             Run(new StockPluginUpdate(), 100001);
+            Run(new StockPluginUpdate(), null);
             Assert.Equal(7.0, Product()["new_stock"]);
             Assert.Equal(3.0, Product()["sm_totaloutward"]);
             Entity row = Assert.Single(Tracking());
@@ -107,6 +111,7 @@ namespace Tests
             AddLine(3m);
             Run(new StockPluginUpdate(), 100001);
             Run(new StockPluginUpdate(), 4);
+            Run(new StockPluginUpdate(), null);
             Assert.Equal(10.0, Product()["new_stock"]);
             Assert.Equal(3.0, Product()["sm_totalinward"]);
             Assert.Contains(Tracking(), row => (string)row["sm_description"] == "Order Cancel - ORD-7");

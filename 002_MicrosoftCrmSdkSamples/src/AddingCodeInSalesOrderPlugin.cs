@@ -74,9 +74,9 @@ namespace Microsoft.Crm.Sdk.Samples
                         {
                             Guid salesOrderId = new Guid(entity.Attributes["salesorderid"].ToString());
                             string salesOrderStr = entity.Attributes["salesorderid"].ToString();
-                            // If statuscode is absent from the target, this throws. The catch
-                            // below turns that into the prefixed plugin error.
-                            int salesOrderStatus = ((OptionSetValue)entity.Attributes["statuscode"]).Value;
+                            // A target without statuscode is a save that leaves the status as it
+                            // is, so it gets 0 and no check below.
+                            int salesOrderStatus = entity.Attributes.Contains("statuscode") ? ((OptionSetValue)entity.Attributes["statuscode"]).Value : 0;
                             
                             // Fulfilled
                             if (salesOrderStatus == 100001 || salesOrderStatus == 100002)

@@ -64,7 +64,7 @@ namespace Microsoft.Crm.Sdk.Samples
                             int saleorderstatus = ((OptionSetValue)(sorder.Attributes["statuscode"])).Value;
                             QueryExpression query = new QueryExpression();
                             query.EntityName = "sm_stocktracking";
-                            query.ColumnSet = new ColumnSet("sm_orderid");
+                            query.ColumnSet = new ColumnSet("sm_orderid", "sm_description");
                             query.Criteria = new FilterExpression();
                             query.Criteria.Conditions.Add(new ConditionExpression
                             {
@@ -82,10 +82,15 @@ namespace Microsoft.Crm.Sdk.Samples
                             {
                                 QueryResultsCountCheck = 1;
                             }
-                            // Only a statuscode of 100001 takes the fulfil path. The tracking
-                            // check above is not used here, so this branch runs whenever the
-                            // status matches, whether or not earlier tracking records exist.
-                            if (saleorderstatus == 100001)
+                            // An "Order Cancel" record means the stock was already put back, so
+                            // the cancel branch does not run again.
+                            if (productCollection.Any(record => record.GetAttributeValue<string>("sm_description")?.StartsWith("Order Cancel - ") == true))
+                            {
+                                QueryResultsCountCheck = 2;
+                            }
+                            // Only a statuscode of 100001 takes the fulfil path, and only once: an
+                            // order that already has tracking records has had its stock taken out.
+                            if (saleorderstatus == 100001 && QueryResultsCountCheck == 0)
                             {
                                 
                                     query = new QueryExpression();
