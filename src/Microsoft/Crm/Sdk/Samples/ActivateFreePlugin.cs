@@ -67,8 +67,8 @@ namespace Microsoft.Crm.Sdk.Samples
                     // unset.
                     if (collection.Count > 0)
                     {
-                        ChannelFactory<DCRMFreePluginLicenseIService> c = null;
-                        DCRMFreePluginLicenseIService h = null;
+                        ChannelFactory<DCRMFreePluginLicenseIService> channelFactory = null;
+                        DCRMFreePluginLicenseIService licenseService = null;
                         try
                         {
                             // Any column missing from the row stays an empty string and is still
@@ -102,25 +102,25 @@ namespace Microsoft.Crm.Sdk.Samples
                                 action = collection[0].Attributes["new_action"].ToString();
                             }
 
-                            EndpointAddress ad = new EndpointAddress(licenseServiceAddress);
-                            System.ServiceModel.Channels.HttpsTransportBindingElement be = new System.ServiceModel.Channels.HttpsTransportBindingElement();
+                            EndpointAddress endpointAddress = new EndpointAddress(licenseServiceAddress);
+                            System.ServiceModel.Channels.HttpsTransportBindingElement transportElement = new System.ServiceModel.Channels.HttpsTransportBindingElement();
                             // Persistent HTTP connections are turned off, so each call opens its
                             // own connection.
-                            be.KeepAliveEnabled = false;
-                            var bind = new System.ServiceModel.Channels.CustomBinding(be);
-                            c = new ChannelFactory<DCRMFreePluginLicenseIService>(bind, ad);
-                            h = c.CreateChannel();
+                            transportElement.KeepAliveEnabled = false;
+                            var binding = new System.ServiceModel.Channels.CustomBinding(transportElement);
+                            channelFactory = new ChannelFactory<DCRMFreePluginLicenseIService>(binding, endpointAddress);
+                            licenseService = channelFactory.CreateChannel();
                             // The stored section value goes in as the sku argument. The arguments
                             // are positional, so their order must match the service contract:
                             // firstname, lastname, email, sku, domain, action, otp.
-                            string jsonString = h.generateotp(firstname, lastname, email, section, domain, action, otp);
+                            string jsonString = licenseService.generateotp(firstname, lastname, email, section, domain, action, otp);
 
                             // The service returns its result as a JSON string, not as a typed
                             // object. Its keys are bound to FreePluginCall properties by exact
                             // name, and keys with no matching property are ignored.
-                            var ser = new DataContractJsonSerializer(typeof(FreePluginCall));
+                            var serializer = new DataContractJsonSerializer(typeof(FreePluginCall));
                             MemoryStream stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(jsonString));
-                            var data = (FreePluginCall)ser.ReadObject(stream);
+                            var data = (FreePluginCall)serializer.ReadObject(stream);
                             // The local licence record is written only when the service reports
                             // success. The response message at the end is set whether or not that
                             // happens.
@@ -178,7 +178,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                     {
                                         briritiafreedata["new_isactive"] = false;
                                     }
-                                    Guid briritiafreedataId = service.Create(briritiafreedata);
+                                    service.Create(briritiafreedata);
                                 }
                             }
 
@@ -190,7 +190,7 @@ namespace Microsoft.Crm.Sdk.Samples
                         }
                         catch (Exception e)
                         {
-                            c.Abort();
+                            channelFactory.Abort();
                             // A failure during the fetch, the remote call, parsing or saving is
                             // reported in the same "False,<message>" shape, so callers can use one
                             // parser.
@@ -198,7 +198,7 @@ namespace Microsoft.Crm.Sdk.Samples
                         }
                         finally
                         {
-                            c.Close();
+                            channelFactory.Close();
                         }
                     }
                 }
