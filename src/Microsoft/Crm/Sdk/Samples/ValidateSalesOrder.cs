@@ -45,13 +45,13 @@ namespace Microsoft.Crm.Sdk.Samples
 
                     Boolean isActive = false;
 
-                    QueryExpression licenseQuery = new QueryExpression();
-                    licenseQuery.EntityName = "new_briritiafreedata";
-                    licenseQuery.ColumnSet = new ColumnSet(new String[] { "new_product", "new_isactive" });
-                    licenseQuery.Criteria.Conditions.Add(new ConditionExpression("new_product", ConditionOperator.Equal, "dynamiccrm-stock-assistant"));
-                    licenseQuery.Criteria.Conditions.Add(new ConditionExpression("new_isactive", ConditionOperator.Equal, true));
+                    QueryExpression query = new QueryExpression();
+                    query.EntityName = "new_briritiafreedata";
+                    query.ColumnSet = new ColumnSet(new String[] { "new_product", "new_isactive" });
+                    query.Criteria.Conditions.Add(new ConditionExpression("new_product", ConditionOperator.Equal, "dynamiccrm-stock-assistant"));
+                    query.Criteria.Conditions.Add(new ConditionExpression("new_isactive", ConditionOperator.Equal, true));
 
-                    DataCollection<Entity> licenseEntities = service.RetrieveMultiple(licenseQuery).Entities;
+                    DataCollection<Entity> licenseEntities = service.RetrieveMultiple(query).Entities;
 
                     if (licenseEntities.Count > 0)
                     {
@@ -73,7 +73,6 @@ namespace Microsoft.Crm.Sdk.Samples
                         if (entity.Attributes.Contains("salesorderid"))
                         {
                             Guid salesOrderId = new Guid(entity.Attributes["salesorderid"].ToString());
-                            string salesOrderStr = entity.Attributes["salesorderid"].ToString();
                             // A target without statuscode is a save that leaves the status as it
                             // is, so it gets 0 and no check below.
                             int salesOrderStatus = entity.Attributes.Contains("statuscode") ? ((OptionSetValue)entity.Attributes["statuscode"]).Value : 0;
@@ -81,10 +80,10 @@ namespace Microsoft.Crm.Sdk.Samples
                             // Fulfilled
                             if (salesOrderStatus == 100001 || salesOrderStatus == 100002)
                             {
-                                licenseQuery = new QueryExpression();
-                                licenseQuery.EntityName = "salesorderdetail";
-                                licenseQuery.ColumnSet = new ColumnSet(new String[] { "productid", "quantity" });
-                                licenseQuery.Criteria = new FilterExpression
+                                query = new QueryExpression();
+                                query.EntityName = "salesorderdetail";
+                                query.ColumnSet = new ColumnSet(new String[] { "productid", "quantity" });
+                                query.Criteria = new FilterExpression
                                 {
                                     FilterOperator = LogicalOperator.And,
                                     Conditions =
@@ -106,7 +105,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                 };
 
 
-                                DataCollection<Entity> salesOrderDetailEntities = service.RetrieveMultiple(licenseQuery).Entities;
+                                DataCollection<Entity> salesOrderDetailEntities = service.RetrieveMultiple(query).Entities;
 
                                 // An order with no product lines passes without any checks.
                                 if (salesOrderDetailEntities.Count > 0)
@@ -119,7 +118,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                     {
                                         // The NotNull condition on productid ensures the attribute
                                         // is present for each returned line.
-                                        Guid productId = new Guid(((EntityReference)entityItem.Attributes["productid"]).Id.ToString());
+                                        Guid productId = ((EntityReference)entityItem.Attributes["productid"]).Id;
                                         double _quantity = 0;
                                         if (entityItem.Attributes.Contains("quantity"))
                                         {
@@ -228,27 +227,27 @@ namespace Microsoft.Crm.Sdk.Samples
             string key = "ENCRYPTION_KEY_PLACEHOLDER";
 
             // Instantiate a new Aes object to perform string symmetric encryption
-            Aes encryptor = Aes.Create();
+            Aes aes = Aes.Create();
 
             //Set key
             SHA256 mySHA256 = SHA256.Create();
             // SHA-256 of the key text always yields 32 bytes, so the AES key is 256 bits.
-            byte[] key1 = mySHA256.ComputeHash(Encoding.ASCII.GetBytes(key));
+            byte[] aesKey = mySHA256.ComputeHash(Encoding.ASCII.GetBytes(key));
 
             //Set a 256 bit key
-            encryptor.Mode = CipherMode.CBC;
-            encryptor.Key = key1;
+            aes.Mode = CipherMode.CBC;
+            aes.Key = aesKey;
             //Set Initialization Vector
             byte[] AES_IV = new byte[16];
             // The IV is 16 zero bytes. DecryptString sets the same value, and the two must match
             // for decryption to work.
-            encryptor.IV = AES_IV;
+            aes.IV = AES_IV;
 
             // Instantiate a new MemoryStream object to contain the encrypted bytes
             MemoryStream memoryStream = new MemoryStream();
 
             // Instantiate a new encryptor from our Aes object
-            ICryptoTransform aesEncryptor = encryptor.CreateEncryptor();
+            ICryptoTransform aesEncryptor = aes.CreateEncryptor();
 
             // Instantiate a new CryptoStream object to process the data and write it to the memory stream
             CryptoStream cryptoStream = new CryptoStream(memoryStream, aesEncryptor, CryptoStreamMode.Write);
@@ -289,19 +288,19 @@ namespace Microsoft.Crm.Sdk.Samples
             byte[] cipherBytes = Convert.FromBase64String(cipherText);
 
             // Instantiate a new Aes object to perform string symmetric encryption
-            Aes encryptor = Aes.Create();
-            encryptor.Mode = CipherMode.CBC;
+            Aes aes = Aes.Create();
+            aes.Mode = CipherMode.CBC;
             SHA256 mySHA256 = SHA256.Create();
-            byte[] key1 = mySHA256.ComputeHash(Encoding.ASCII.GetBytes(key));
-            encryptor.Key = key1;
+            byte[] aesKey = mySHA256.ComputeHash(Encoding.ASCII.GetBytes(key));
+            aes.Key = aesKey;
             byte[] AES_IV = new byte[16];
-            encryptor.IV = AES_IV;
+            aes.IV = AES_IV;
 
             // Instantiate a new MemoryStream object to contain the encrypted bytes
             MemoryStream memoryStream = new MemoryStream();
 
-            // Instantiate a new encryptor from our Aes object
-            ICryptoTransform aesDecryptor = encryptor.CreateDecryptor();
+            // Instantiate a new decryptor from our Aes object
+            ICryptoTransform aesDecryptor = aes.CreateDecryptor();
 
             // Instantiate a new CryptoStream object to process the data and write it to the 
             // memory stream
