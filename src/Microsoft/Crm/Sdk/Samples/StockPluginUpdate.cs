@@ -61,7 +61,7 @@ namespace Microsoft.Crm.Sdk.Samples
 
                             // A missing statuscode on the retrieved order throws here and is
                             // reported through the general catch below.
-                            int saleorderstatus = ((OptionSetValue)(sorder.Attributes["statuscode"])).Value;
+                            int salesOrderStatus = ((OptionSetValue)(sorder.Attributes["statuscode"])).Value;
                             QueryExpression query = new QueryExpression();
                             query.EntityName = "sm_stocktracking";
                             query.ColumnSet = new ColumnSet("sm_orderid", "sm_description");
@@ -73,24 +73,24 @@ namespace Microsoft.Crm.Sdk.Samples
                                 Values = { salesorder }
                             }
                             );
-                            DataCollection<Entity> productCollection = service.RetrieveMultiple(query).Entities;
+                            DataCollection<Entity> trackingRecords = service.RetrieveMultiple(query).Entities;
                             // A tracking record that already exists for this order is what later
                             // allows the cancel branch to run. Records written by the fulfil
                             // branch below store the order id as the same string form, so they
                             // satisfy this check on a later cancel.
-                            if (productCollection.Count > 0)
+                            if (trackingRecords.Count > 0)
                             {
                                 QueryResultsCountCheck = 1;
                             }
                             // An "Order Cancel" record means the stock was already put back, so
                             // the cancel branch does not run again.
-                            if (productCollection.Any(record => record.GetAttributeValue<string>("sm_description")?.StartsWith("Order Cancel - ") == true))
+                            if (trackingRecords.Any(record => record.GetAttributeValue<string>("sm_description")?.StartsWith("Order Cancel - ") == true))
                             {
                                 QueryResultsCountCheck = 2;
                             }
                             // Only a statuscode of 100001 takes the fulfil path, and only once: an
                             // order that already has tracking records has had its stock taken out.
-                            if (saleorderstatus == 100001 && QueryResultsCountCheck == 0)
+                            if (salesOrderStatus == 100001 && QueryResultsCountCheck == 0)
                             {
                                 
                                     query = new QueryExpression();
@@ -111,7 +111,6 @@ namespace Microsoft.Crm.Sdk.Samples
                                         Operator = ConditionOperator.NotNull,
                                     });
 
-                                    QueryExpression Productquery = query;
 
                                     DataCollection<Entity> salesorderdetailCol = service.RetrieveMultiple(query).Entities;
                                     if (salesorderdetailCol.Count > 0)
@@ -121,16 +120,16 @@ namespace Microsoft.Crm.Sdk.Samples
                                            
                                             // The product filter in the query guarantees productid
                                             // is present, so this cast has a reference to work on.
-                                            Guid _EntityId = new Guid(((EntityReference)(sd.Attributes["productid"])).Id.ToString());
-                                            Entity product = service.Retrieve("product", _EntityId, new ColumnSet("sm_managestock", "new_stock", "sm_totaloutward"));
+                                            Guid productId = ((EntityReference)sd.Attributes["productid"]).Id;
+                                            Entity product = service.Retrieve("product", productId, new ColumnSet("sm_managestock", "new_stock", "sm_totaloutward"));
 
                                             // Products without the manage-stock flag, or with it
                                             // set to anything whose text is not "True", are left
                                             // unchanged.
                                             if (product.Attributes.Contains("sm_managestock"))
                                             {
-                                                string chkmgstock = product.Attributes["sm_managestock"].ToString();
-                                                if (chkmgstock == "True")
+                                                string managestock = product.Attributes["sm_managestock"].ToString();
+                                                if (managestock == "True")
                                                 {
                                                     object qty = sd.Attributes["quantity"];
                                                     // A quantity that is zero, or whose text form holds
@@ -167,7 +166,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                             // zero, so the first fulfilment sets it to the line
                                                             // quantity.
                                                             double totalOut = 0.0;
-                                                            double outVal = Convert.ToDouble(totalOut) + Convert.ToDouble(qty);
+                                                            double outVal = totalOut + Convert.ToDouble(qty);
                                                             product["sm_totaloutward"] = outVal;
                                                         }
                                                         product["new_stock"] = newStockVal;
@@ -178,7 +177,7 @@ namespace Microsoft.Crm.Sdk.Samples
 
 
                                                         Entity stockTrackingRecord = new Entity("sm_stocktracking"); // Creating new instance for Stocktracking
-                                                        stockTrackingRecord["sm_productid"] = _EntityId.ToString();
+                                                        stockTrackingRecord["sm_productid"] = productId.ToString();
                                                         stockTrackingRecord["sm_orderid"] = entity.Attributes["salesorderid"].ToString();
                                                         // The quantity is stored as a decimal parsed from
                                                         // its text form. The cancel branch stores the raw
@@ -199,15 +198,14 @@ namespace Microsoft.Crm.Sdk.Samples
                                                             }
                                                             );
 
-                                                            QueryExpression transtypequery = query;
 
-                                                            DataCollection<Entity> transttypeCol = service.RetrieveMultiple(query).Entities;
+                                                            DataCollection<Entity> transtypeCol = service.RetrieveMultiple(query).Entities;
                                                             // When several transfer types share the code, the
                                                             // last one returned wins. When none match, the
                                                             // record is created without a type reference.
-                                                            if (transttypeCol.Count > 0)
+                                                            if (transtypeCol.Count > 0)
                                                             {
-                                                                foreach (Entity transtype in transttypeCol)
+                                                                foreach (Entity transtype in transtypeCol)
                                                                 {
                                                                     Guid transid = new Guid(transtype.Attributes["sm_transfertypeid"].ToString());
                                                                     stockTrackingRecord["sm_typecode"] = new EntityReference("sm_transfertype", transid);
@@ -251,7 +249,7 @@ namespace Microsoft.Crm.Sdk.Samples
 
                                 
                             }
-                            else if (QueryResultsCountCheck == 1 && saleorderstatus == 4)
+                            else if (QueryResultsCountCheck == 1 && salesOrderStatus == 4)
                             {
                                
                                     query = new QueryExpression();
@@ -272,7 +270,6 @@ namespace Microsoft.Crm.Sdk.Samples
                                         Operator = ConditionOperator.NotNull,
                                     });
 
-                                    QueryExpression Productquery = query;
 
                                     DataCollection<Entity> salesorderdetailCol = service.RetrieveMultiple(query).Entities;
                                     if (salesorderdetailCol.Count > 0)
@@ -280,13 +277,13 @@ namespace Microsoft.Crm.Sdk.Samples
                                         foreach (Entity sd in salesorderdetailCol)
                                         {
                                            
-                                            Guid _EntityId = new Guid(((EntityReference)(sd.Attributes["productid"])).Id.ToString());
-                                            Entity product = service.Retrieve("product", _EntityId, new ColumnSet("sm_managestock", "new_stock", "sm_totalinward"));
+                                            Guid productId = ((EntityReference)sd.Attributes["productid"]).Id;
+                                            Entity product = service.Retrieve("product", productId, new ColumnSet("sm_managestock", "new_stock", "sm_totalinward"));
 
                                             if (product.Attributes.Contains("sm_managestock"))
                                             {
-                                                string chkmgstock = product.Attributes["sm_managestock"].ToString();
-                                                if (chkmgstock == "True")
+                                                string managestock = product.Attributes["sm_managestock"].ToString();
+                                                if (managestock == "True")
                                                 {
                                                     object qty = sd.Attributes["quantity"];
                                                     if (qty.ToString().Contains("-") || (Convert.ToDouble(qty) == 0))
@@ -318,7 +315,7 @@ namespace Microsoft.Crm.Sdk.Samples
 
 
                                                         Entity stockTrackingRecord = new Entity("sm_stocktracking"); // Creating new instance for Stocktracking
-                                                        stockTrackingRecord["sm_productid"] = _EntityId.ToString();
+                                                        stockTrackingRecord["sm_productid"] = productId.ToString();
                                                         stockTrackingRecord["sm_orderid"] = entity.Attributes["salesorderid"].ToString();
                                                         // The raw quantity object is stored here, unlike the
                                                         // decimal conversion used when fulfilling.
@@ -340,14 +337,13 @@ namespace Microsoft.Crm.Sdk.Samples
 
 
 
-                                                        QueryExpression transtypequery = query;
 
-                                                        DataCollection<Entity> transttypeCol = service.RetrieveMultiple(query).Entities;
+                                                        DataCollection<Entity> transtypeCol = service.RetrieveMultiple(query).Entities;
 
                                                         // With no matching transfer type the loop does
                                                         // nothing, and the record is created without a type.
                                                         // When several match, the last one wins.
-                                                        foreach (Entity transtype in transttypeCol)
+                                                        foreach (Entity transtype in transtypeCol)
                                                         {
                                                             Guid transid = new Guid(transtype.Attributes["sm_transfertypeid"].ToString());
                                                             stockTrackingRecord["sm_typecode"] = new EntityReference("sm_transfertype", transid);
