@@ -6,6 +6,10 @@ using Microsoft.Xrm.Sdk.Query;
 using Stubs;
 using Xunit;
 
+// Mono at times fails to load xunit.assert when test classes first call it from several
+// threads at once ("Method has zero rva" in every test), so the classes run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     public class SalesOrderTests
